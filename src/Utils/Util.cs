@@ -97,6 +97,7 @@ namespace ZenreNex.Utils
          if (rk != null)
          {
             installInfo = rk.GetValue(installKey) as string;
+            rk.Close();
          }
          return installInfo;
       }
@@ -159,6 +160,7 @@ namespace ZenreNex.Utils
          if (rk != null)
          {
             installInfo = rk.GetValue(dbInstallKey) as string;
+            rk.Close();
          }
          return installInfo;
       }
@@ -197,7 +199,7 @@ namespace ZenreNex.Utils
       /// <returns></returns>
       public static bool InitializeSetup(ref string status)
       {
-         bool bRet = true;
+         bool bRet = false;
 
          // 1. find where the utility is installed.
          string vumInstallPath = GetVUMInstallInfo("InstallPath");

@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+using ZenreNex;
+using ZenreNex.Utils;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZenreNex.Tests
+{
+   /// <summary>Each test ends with no window of its own left open.</summary>
+   public abstract class FormTest : IDisposable
+   {
+      public void Dispose()
+      {
+         foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            form.Dispose();
+         Application.DoEvents();
+      }
+   }
+
+   /// <summary>
+   /// Runs the program's forms as the program joins them, from the install folder (build/, where
+   /// the stand-ins lie), against the registry in MONO_REGISTRY_PATH.
+   /// </summary>
+   static class Harness
+   {
+      public const string REG_VUM = @"SOFTWARE\EvteTo, Inc.\EvteTo Update Manager";
+      public static readonly string InstallDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+      static readonly ResourceManager Strings = new ResourceManager("ZenreNex.Properties.Resources", typeof(MainForm).Assembly);
+
+      static Harness()
+      {
+         Directory.SetCurrentDirectory(InstallDir);
+         Log.InitLogs();
+      }
+
+      /// <summary>Runs the installer stand-in: a fresh install with these Name=Value settings.</summary>
+      public static void Install(params string[] values)
+      {
+         Run("install.exe", "\"" + InstallDir + "\" " + string.Join(" ", values.Select(v => "\"" + v + "\"")));
+      }
+
+      public static string Run(string exe, string arguments)
+      {
+         ProcessStartInfo psi = new ProcessStartInfo("mono", exe + " " + arguments);
+         psi.UseShellExecute = false;
+         psi.RedirectStandardOutput = true;
+         using (Process process = Process.Start(psi))
+         {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+         }
+      }
+
+      public static string Value(string name, string subKey = "")
+      {
+         using (RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_VUM + subKey))
+            return key == null ? null : key.GetValue(name) as string;
+      }
+
+      public static void SetValue(string name, string value, string subKey = "")
+      {
+         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(REG_VUM + subKey))
+         {
+            if (value == null)
+               key.DeleteValue(name, false);
+            else
+               key.SetValue(name, value);
+         }
+      }
+
+      public static string R(string name)
+      {
+         return Strings.GetString(name);
+      }
+
+      public static T Find<T>(Control root, string name) where T : Control
+      {
+         return (T)root.Controls.Find(name, true).Single();
+      }
+
+      public static string Text(Control root, string name)
+      {
+         return Find<Control>(root, name).Text;
+      }
+
+      public static void Click(Control root, string name)
+      {
+         Button button = Find<Button>(root, name);
+         Assert.True(button.Enabled, name + " is disabled");
+         button.PerformClick();
+      }
+
+      public static void Call(object target, string method, params object[] args)
+      {
+         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+      }
+
+      /// <summary>
+      /// Runs act. Each message box it shows is answered with the button named answer (else its
+      /// first), and each other modal window is handed to onDialog, then closed. Returns the
+      /// message boxes' texts.
+      /// </summary>
+      public static List<string> Answering(string answer, Action act, Action<Form> onDialog = null)
+      {
+         List<string> texts = new List<string>();
+         Timer timer = new Timer();
+         timer.Interval = 100;
+         timer.Tick += delegate
+         {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            {
+               if (form.GetType().Name == "MessageBoxForm")
+               {
+                  texts.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
+                  List<Button> buttons = form.Controls.OfType<Button>().ToList();
+                  (buttons.FirstOrDefault(b => b.Text.Replace("&", "") == answer) ?? buttons.First()).PerformClick();
+               }
+               else if (form.Modal)
+               {
+                  if (onDialog != null)
+                     onDialog(form);
+                  form.Close();
+               }
+            }
+         };
+         timer.Start();
+         try
+         {
+            act();
+         }
+         finally
+         {
+            timer.Stop();
+            timer.Dispose();
+         }
+         return texts;
+      }
+
+      /// <summary>Runs Program.Main; whileOpen gets its first window once shown, and must close it.</summary>
+      public static void RunProgram(Action<Form> whileOpen)
+      {
+         List<Form> before = Application.OpenForms.Cast<Form>().ToList();
+         int ticks = 0;
+         Timer timer = new Timer();
+         timer.Interval = 100;
+         timer.Tick += delegate
+         {
+            Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f) && (f is LoginForm || f is MainForm));
+            if (form == null && ++ticks > 200)
+               Application.Exit();
+            if (form == null)
+               return;
+            timer.Stop();
+            whileOpen(form);
+         };
+         timer.Start();
+         typeof(MainForm).Assembly.GetType("ZenreNex.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+         timer.Dispose();
+      }
+   }
+}
