@@ -3,10 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Resources;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using Timer = System.Windows.Forms.Timer;
 using Xunit;
 using ZenreNex;
 using ZenreNex.Utils;
@@ -23,6 +27,45 @@ namespace ZenreNex.Tests
          foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             form.Dispose();
          Application.DoEvents();
+      }
+   }
+
+   /// <summary>
+   /// The VC server stand-in (stubs/listener.sh, TLS on loopback) and a proxy stand-in (a TCP
+   /// listener), for the tests of one class.
+   /// </summary>
+   public class Listeners : IDisposable
+   {
+      public readonly int VCPort = Harness.FreePort();
+      public readonly TcpListener Proxy = new TcpListener(IPAddress.Loopback, 0);
+      Process mVCServer;
+
+      public Listeners()
+      {
+         Proxy.Start();
+         StartVC();
+      }
+
+      public int ProxyPort { get { return ((IPEndPoint)Proxy.LocalEndpoint).Port; } }
+
+      public void StartVC()
+      {
+         mVCServer = Process.Start(new ProcessStartInfo("bash", "\"" + Harness.InstallDir + "/../stubs/listener.sh\" " + VCPort) { UseShellExecute = false });
+         for (int i = 0; i < 100 && !Harness.Listening(VCPort); i++)
+            Thread.Sleep(100);
+      }
+
+      public void StopVC()
+      {
+         mVCServer.Kill();
+         mVCServer.WaitForExit();
+      }
+
+      public void Dispose()
+      {
+         if (!mVCServer.HasExited)
+            StopVC();
+         Proxy.Stop();
       }
    }
 
@@ -59,6 +102,44 @@ namespace ZenreNex.Tests
             process.WaitForExit();
             return output;
          }
+      }
+
+      /// <summary>A loopback port with nothing listening on it.</summary>
+      public static int FreePort()
+      {
+         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+         listener.Start();
+         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+         listener.Stop();
+         return port;
+      }
+
+      public static bool Listening(int port)
+      {
+         try
+         {
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
+               return true;
+         }
+         catch (SocketException)
+         {
+            return false;
+         }
+      }
+
+      /// <summary>The lines the program has logged since the log was at length start.</summary>
+      public static string LogSince(long start)
+      {
+         using (FileStream log = new FileStream(Log.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+         {
+            log.Seek(start, SeekOrigin.Begin);
+            return new StreamReader(log).ReadToEnd();
+         }
+      }
+
+      public static long LogLength()
+      {
+         return new FileInfo(Log.FileName).Length;
       }
 
       public static string Value(string name, string subKey = "")

@@ -4,6 +4,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
@@ -12,7 +15,8 @@ namespace vciInstallUtils
 {
    static class Program
    {
-      const int E_NONE = 0, E_WRONGOPTION = 1, E_KEYSTORE_KEYGEN_FAILED = 501;
+      const int E_NONE = 0, E_WRONGOPTION = 1, E_VC_LOGIN_FAILED = 102, E_VC_NOT_REACHABLE = 105,
+         E_PROXY_CONNECTFAILED = 401, E_KEYSTORE_KEYGEN_FAILED = 501, E_DECRYPT_FAILED = 604;
 
       const string REG_VUM = @"SOFTWARE\EvteTo, Inc.\EvteTo Update Manager";
 
@@ -20,6 +24,9 @@ namespace vciInstallUtils
       static readonly Dictionary<string, string> Needs = new Dictionary<string, string>
       {
          { "generatekey", "C" },
+         { "vccred", "vpUPC" },
+         { "proxycheck", "vpC" },
+         { "proxyencrypt", "vpUyC" },
       };
 
       static Dictionary<char, string> mOptions = new Dictionary<char, string>();
@@ -45,6 +52,11 @@ namespace vciInstallUtils
          switch (command)
          {
             case "generatekey": return GenerateKey();
+            case "vccred": return LogIn();
+            case "proxycheck": return CanConnect(Option('v'), Option('p')) ? E_NONE : E_PROXY_CONNECTFAILED;
+            case "proxyencrypt":
+               Record("", "ProxyServer", Option('v'), "ProxyPort", Option('p'), "ProxyUserName", Option('U'), "UseProxy", Option('y'));
+               return E_NONE;
          }
          return E_WRONGOPTION;
       }
@@ -63,6 +75,79 @@ namespace vciInstallUtils
       static string KeyFile(string installDir)
       {
          return Path.Combine(installDir, "SSL", "vum-utility.key");
+      }
+
+      // Records values in the product's registry key (or its subkey), where the program reads them.
+      static void Record(string subKey, params string[] namesAndValues)
+      {
+         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(REG_VUM + subKey))
+         {
+            for (int i = 0; i < namesAndValues.Length; i += 2)
+               key.SetValue(namesAndValues[i], namesAndValues[i + 1]);
+         }
+      }
+
+      // Opens a password as EncryptUtil.Protect made it: Base64 of DPAPI (CurrentUser) output, with
+      // the key file's first line as entropy, over UTF-8 text. Null when it can't.
+      static string OpenPassword(string protectedPassword)
+      {
+         try
+         {
+            string key = File.ReadLines(KeyFile(Option('C'))).First();
+            byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(protectedPassword),
+               Encoding.ASCII.GetBytes(key), DataProtectionScope.CurrentUser);
+            return Encoding.UTF8.GetString(data);
+         }
+         catch (Exception e)
+         {
+            Console.Error.WriteLine(e.Message);
+            return null;
+         }
+      }
+
+      // A TCP connection to host:port, trying each of the host's addresses for a few seconds.
+      static bool CanConnect(string host, string port)
+      {
+         IPAddress[] addresses;
+         int portNumber;
+         try
+         {
+            addresses = Dns.GetHostAddresses(host.Trim('[', ']'));
+            portNumber = int.Parse(port);
+         }
+         catch (Exception)
+         {
+            return false;
+         }
+         foreach (IPAddress address in addresses)
+         {
+            using (TcpClient client = new TcpClient(address.AddressFamily))
+            {
+               try
+               {
+                  if (client.ConnectAsync(address, portNumber).Wait(3000))
+                     return true;
+               }
+               catch (Exception)
+               {
+               }
+            }
+         }
+         return false;
+      }
+
+      // Connects to the VC server at -v:-p and logs in as -U with the opened -P. The VC server is
+      // not rebuilt here: any listener stands in for it, and a login needs a user and a password.
+      static int LogIn()
+      {
+         string password = OpenPassword(Option('P'));
+         if (password == null)
+            return E_DECRYPT_FAILED;
+         if (!CanConnect(Option('v'), Option('p')))
+            return E_VC_NOT_REACHABLE;
+         if (Option('U') == "" || password == "")
+            return E_VC_LOGIN_FAILED;
+         return E_NONE;
       }
 
       // Writes a random ASCII key as the first line of <C>\SSL\vum-utility.key. An existing key is
