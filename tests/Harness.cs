@@ -82,6 +82,8 @@ namespace ZenreNex.Tests
       static Harness()
       {
          Directory.SetCurrentDirectory(InstallDir);
+         // The DSN of stubs/db/setup.sh's database, for the helper that the program starts.
+         Environment.SetEnvironmentVariable("ODBCINI", InstallDir + "/../stubs/db/odbc.ini");
          Log.InitLogs();
       }
 

@@ -3,6 +3,7 @@
 // machine can, and exits with the codes of Util.ErrorCode. Written from its callers in src/.
 using System;
 using System.Collections.Generic;
+using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -16,7 +17,7 @@ namespace vciInstallUtils
    static class Program
    {
       const int E_NONE = 0, E_WRONGOPTION = 1, E_VC_LOGIN_FAILED = 102, E_VC_NOT_REACHABLE = 105,
-         E_PROXY_CONNECTFAILED = 401, E_KEYSTORE_KEYGEN_FAILED = 501, E_DECRYPT_FAILED = 604;
+         E_DB_CONNECT_FAILED = 203,          E_PROXY_CONNECTFAILED = 401, E_KEYSTORE_KEYGEN_FAILED = 501, E_DECRYPT_FAILED = 604;
 
       const string REG_VUM = @"SOFTWARE\EvteTo, Inc.\EvteTo Update Manager";
 
@@ -27,6 +28,9 @@ namespace vciInstallUtils
          { "vccred", "vpUPC" },
          { "proxycheck", "vpC" },
          { "proxyencrypt", "vpUyC" },
+         { "dbcheck", "DUPC" },
+         { "dbencrypt", "UPC" },
+         { "dbcreate", "C" },
       };
 
       static Dictionary<char, string> mOptions = new Dictionary<char, string>();
@@ -57,6 +61,11 @@ namespace vciInstallUtils
             case "proxyencrypt":
                Record("", "ProxyServer", Option('v'), "ProxyPort", Option('p'), "ProxyUserName", Option('U'), "UseProxy", Option('y'));
                return E_NONE;
+            case "dbcheck": return OpenDatabase(Option('D'), Option('U'), Option('P'));
+            case "dbencrypt":
+               Record("\\DB", "2", Option('U'), "3", Option('P'));
+               return E_NONE;
+            case "dbcreate": return CreateDatabase();
          }
          return E_WRONGOPTION;
       }
@@ -148,6 +157,40 @@ namespace vciInstallUtils
          if (Option('U') == "" || password == "")
             return E_VC_LOGIN_FAILED;
          return E_NONE;
+      }
+
+      // Opens the ODBC data source as user with the protected password. The data source's schema
+      // is the product server's own, so dbcheck and dbcreate go no further than the connection.
+      static int OpenDatabase(string dataSource, string user, string protectedPassword)
+      {
+         string password = OpenPassword(protectedPassword);
+         if (password == null)
+            return E_DECRYPT_FAILED;
+         try
+         {
+            using (OdbcConnection connection = new OdbcConnection("DSN=" + dataSource + ";UID=" + user + ";PWD=" + password))
+               connection.Open();
+            return E_NONE;
+         }
+         catch (Exception e)
+         {
+            Console.Error.WriteLine(e.Message);
+            return E_DB_CONNECT_FAILED;
+         }
+      }
+
+      // Opens the data source in DB value 1 with DB values 2 and 3, as dbencrypt recorded them.
+      static int CreateDatabase()
+      {
+         using (RegistryKey db = Registry.LocalMachine.OpenSubKey(REG_VUM + "\\DB"))
+         {
+            string dataSource = db == null ? null : db.GetValue("1") as string;
+            string user = db == null ? null : db.GetValue("2") as string;
+            string password = db == null ? null : db.GetValue("3") as string;
+            if (dataSource == null || user == null || password == null)
+               return E_DB_CONNECT_FAILED;
+            return OpenDatabase(dataSource, user, password);
+         }
       }
 
       // Writes a random ASCII key as the first line of <C>\SSL\vum-utility.key. An existing key is
