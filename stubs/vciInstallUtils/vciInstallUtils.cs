@@ -7,17 +7,21 @@ using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Microsoft.Win32;
 
 namespace vciInstallUtils
 {
    static class Program
    {
-      const int E_NONE = 0, E_WRONGOPTION = 1, E_VC_LOGIN_FAILED = 102, E_VC_NOT_REACHABLE = 105,
-         E_DB_CONNECT_FAILED = 203,          E_PROXY_CONNECTFAILED = 401, E_KEYSTORE_KEYGEN_FAILED = 501, E_DECRYPT_FAILED = 604;
+      const int E_NONE = 0, E_WRONGOPTION = 1, E_VC_LOGIN_FAILED = 102, E_VC_NOT_REACHABLE = 105, E_VC_FILE_NOT_FOUND = 107,
+         E_DB_CONNECT_FAILED = 203,          E_PROXY_CONNECTFAILED = 401, E_KEYSTORE_KEYGEN_FAILED = 501, E_KEYSTORE_CERTIMP_FAILED = 502,
+         E_DECRYPT_FAILED = 604;
 
       const string REG_VUM = @"SOFTWARE\EvteTo, Inc.\EvteTo Update Manager";
 
@@ -26,6 +30,10 @@ namespace vciInstallUtils
       {
          { "generatekey", "C" },
          { "vccred", "vpUPC" },
+         { "vcversion", "vpUPC" },
+         { "updateextensionxml", "vC" },
+         { "extupdate", "vpUPSC" },
+         { "install-keystore", "vpI" },
          { "proxycheck", "vpC" },
          { "proxyencrypt", "vpUyC" },
          { "dbcheck", "DUPC" },
@@ -56,7 +64,11 @@ namespace vciInstallUtils
          switch (command)
          {
             case "generatekey": return GenerateKey();
-            case "vccred": return LogIn();
+            case "vccred":
+            case "vcversion": return LogIn();
+            case "updateextensionxml": return UpdateExtensionXml();
+            case "extupdate": return ExtUpdate();
+            case "install-keystore": return InstallKeystore();
             case "proxycheck": return CanConnect(Option('v'), Option('p')) ? E_NONE : E_PROXY_CONNECTFAILED;
             case "proxyencrypt":
                Record("", "ProxyServer", Option('v'), "ProxyPort", Option('p'), "ProxyUserName", Option('U'), "UseProxy", Option('y'));
@@ -114,8 +126,9 @@ namespace vciInstallUtils
          }
       }
 
-      // A TCP connection to host:port, trying each of the host's addresses for a few seconds.
-      static bool CanConnect(string host, string port)
+      // A TCP connection to host:port, trying each of the host's addresses for a few seconds; null
+      // when none answers.
+      static TcpClient Connect(string host, string port)
       {
          IPAddress[] addresses;
          int portNumber;
@@ -126,23 +139,28 @@ namespace vciInstallUtils
          }
          catch (Exception)
          {
-            return false;
+            return null;
          }
          foreach (IPAddress address in addresses)
          {
-            using (TcpClient client = new TcpClient(address.AddressFamily))
+            TcpClient client = new TcpClient(address.AddressFamily);
+            try
             {
-               try
-               {
-                  if (client.ConnectAsync(address, portNumber).Wait(3000))
-                     return true;
-               }
-               catch (Exception)
-               {
-               }
+               if (client.ConnectAsync(address, portNumber).Wait(3000))
+                  return client;
             }
+            catch (Exception)
+            {
+            }
+            client.Close();
          }
-         return false;
+         return null;
+      }
+
+      static bool CanConnect(string host, string port)
+      {
+         using (TcpClient client = Connect(host, port))
+            return client != null;
       }
 
       // Connects to the VC server at -v:-p and logs in as -U with the opened -P. The VC server is
@@ -190,6 +208,64 @@ namespace vciInstallUtils
             if (dataSource == null || user == null || password == null)
                return E_DB_CONNECT_FAILED;
             return OpenDatabase(dataSource, user, password);
+         }
+      }
+
+      // Sets the host of every url element in <C>\extension.xml to -v.
+      static int UpdateExtensionXml()
+      {
+         string file = Path.Combine(Option('C'), "extension.xml");
+         if (!File.Exists(file))
+            return E_VC_FILE_NOT_FOUND;
+         XDocument extension = XDocument.Load(file);
+         foreach (XElement url in extension.Descendants("url"))
+            url.Value = Regex.Replace(url.Value, @"^(\w+://)(\[[^\]]*\]|[^/:]*)", match => match.Groups[1].Value + Option('v'));
+         extension.Save(file);
+         return E_NONE;
+      }
+
+      // Logs in, checks the extension file -S, and records the VC server that it registers with.
+      static int ExtUpdate()
+      {
+         int result = LogIn();
+         if (result != E_NONE)
+            return result;
+         if (!File.Exists(Option('S')))
+            return E_VC_FILE_NOT_FOUND;
+         Record("", "VCServer", Option('v'), "VCServerPort", Option('p'), "VCUserName", Option('U'));
+         return E_NONE;
+      }
+
+      // A TLS handshake with the VC server; its certificate is saved as PEM in <I>\SSL\vc.crt.
+      static int InstallKeystore()
+      {
+         using (TcpClient client = Connect(Option('v'), Option('p')))
+         {
+            if (client == null)
+               return E_VC_NOT_REACHABLE;
+            try
+            {
+               using (SslStream tls = new SslStream(client.GetStream(), false, delegate { return true; }))
+               {
+                  tls.AuthenticateAsClient(Option('v').Trim('[', ']'));
+                  if (tls.RemoteCertificate == null)
+                     return E_KEYSTORE_CERTIMP_FAILED;
+                  string base64 = Convert.ToBase64String(tls.RemoteCertificate.GetRawCertData());
+                  StringBuilder pem = new StringBuilder("-----BEGIN CERTIFICATE-----\n");
+                  for (int i = 0; i < base64.Length; i += 64)
+                     pem.Append(base64.Substring(i, Math.Min(64, base64.Length - i))).Append('\n');
+                  pem.Append("-----END CERTIFICATE-----\n");
+                  string folder = Path.Combine(Option('I'), "SSL");
+                  Directory.CreateDirectory(folder);
+                  File.WriteAllText(Path.Combine(folder, "vc.crt"), pem.ToString());
+                  return E_NONE;
+               }
+            }
+            catch (Exception e)
+            {
+               Console.Error.WriteLine(e.Message);
+               return E_KEYSTORE_CERTIMP_FAILED;
+            }
          }
       }
 
