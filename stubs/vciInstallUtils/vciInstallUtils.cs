@@ -19,9 +19,11 @@ namespace vciInstallUtils
 {
    static class Program
    {
-      const int E_NONE = 0, E_WRONGOPTION = 1, E_VC_LOGIN_FAILED = 102, E_VC_NOT_REACHABLE = 105, E_VC_FILE_NOT_FOUND = 107,
-         E_DB_CONNECT_FAILED = 203,          E_PROXY_CONNECTFAILED = 401, E_KEYSTORE_KEYGEN_FAILED = 501, E_KEYSTORE_CERTIMP_FAILED = 502,
-         E_DECRYPT_FAILED = 604;
+      // The exit codes of Util.ErrorCode that the commands answer with.
+      const int E_NONE = 0, E_WRONGOPTION = 1,
+         E_VC_LOGIN_FAILED = 102, E_VC_NOT_REACHABLE = 105, E_VC_FILE_NOT_FOUND = 107,
+         E_DB_CONNECT_FAILED = 203, E_PROXY_CONNECTFAILED = 401,
+         E_KEYSTORE_KEYGEN_FAILED = 501, E_KEYSTORE_CERTIMP_FAILED = 502, E_DECRYPT_FAILED = 604;
 
       const string REG_VUM = @"SOFTWARE\EvteTo, Inc.\EvteTo Update Manager";
 
