@@ -15,7 +15,7 @@ namespace ZenreNex.Tests
       {
          form.Show();
          Call(form, "LinkLabelDB_LinkClicked", null, null);
-         return (DBSettings)Find<SplitContainer>(form, "splitContainer1").Panel2.Controls[0];
+         return (DBSettings)Panel(form);
       }
 
       static void Type(Control panel, string password, string confirm)

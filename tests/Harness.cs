@@ -171,6 +171,12 @@ namespace ZenreNex.Tests
          return (T)root.Controls.Find(name, true).Single();
       }
 
+      /// <summary>The one panel that the settings window shows.</summary>
+      public static Control Panel(Form form)
+      {
+         return Find<SplitContainer>(form, "splitContainer1").Panel2.Controls.Cast<Control>().Single();
+      }
+
       public static string Text(Control root, string name)
       {
          return Find<Control>(root, name).Text;

@@ -33,7 +33,7 @@ namespace ZenreNex.Tests
          MainForm form = new MainForm(spec);
          form.Show();
          Call(form, link, null, null);
-         panel = Find<SplitContainer>(form, "splitContainer1").Panel2.Controls[0];
+         panel = Panel(form);
          return form;
       }
 

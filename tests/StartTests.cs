@@ -41,7 +41,7 @@ namespace ZenreNex.Tests
          RunProgram(form =>
          {
             Assert.IsType<MainForm>(form);
-            Assert.IsType<ProxySettings>(Find<SplitContainer>(form, "splitContainer1").Panel2.Controls.Cast<Control>().Single());
+            Assert.IsType<ProxySettings>(Panel(form));
             Assert.True(Find<LinkLabel>(form, "mLinkLabelProxy").Enabled);
             Assert.True(Find<LinkLabel>(form, "mLinkLabelDB").Enabled);
             Assert.False(Find<LinkLabel>(form, "mLinkLabelVC").Enabled);
@@ -72,15 +72,14 @@ namespace ZenreNex.Tests
          using (MainForm form = new MainForm())
          {
             form.Show();
-            SplitterPanel panel = Find<SplitContainer>(form, "splitContainer1").Panel2;
             Call(form, "LinkLabelDB_LinkClicked", null, null);
-            DBSettings db = Assert.IsType<DBSettings>(panel.Controls.Cast<Control>().Single());
+            DBSettings db = Assert.IsType<DBSettings>(Panel(form));
             Find<TextBox>(db, "mTextPassword").Text = "one";
             Find<TextBox>(db, "mTextConfPassword").Text = "two";
             Answering("OK", () => Click(db, "mBtnApply"));
             Assert.Equal(R("utilityOperationFailed") + " " + R("PasswordMismatch"), Text(form, "mTextDescription"));
             Call(form, "LinkLabelProxy_LinkClicked", null, null);
-            Assert.IsType<ProxySettings>(panel.Controls.Cast<Control>().Single());
+            Assert.IsType<ProxySettings>(Panel(form));
             Assert.Equal("", Text(form, "mTextDescription"));
          }
       }

@@ -204,9 +204,11 @@ namespace vciInstallUtils
       {
          using (RegistryKey db = Registry.LocalMachine.OpenSubKey(REG_VUM + "\\DB"))
          {
-            string dataSource = db == null ? null : db.GetValue("1") as string;
-            string user = db == null ? null : db.GetValue("2") as string;
-            string password = db == null ? null : db.GetValue("3") as string;
+            if (db == null)
+               return E_DB_CONNECT_FAILED;
+            string dataSource = db.GetValue("1") as string;
+            string user = db.GetValue("2") as string;
+            string password = db.GetValue("3") as string;
             if (dataSource == null || user == null || password == null)
                return E_DB_CONNECT_FAILED;
             return OpenDatabase(dataSource, user, password);
