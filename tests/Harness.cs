@@ -91,6 +91,9 @@ namespace ZenreNex.Tests
       public static void Install(params string[] values)
       {
          Run("install.exe", "\"" + InstallDir + "\" " + string.Join(" ", values.Select(v => "\"" + v + "\"")));
+         // The keystore key, as the program's start makes it before any window opens.
+         string status = "";
+         Util.InitializeSetup(ref status);
       }
 
       public static string Run(string exe, string arguments)
