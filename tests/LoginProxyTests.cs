@@ -117,8 +117,7 @@ namespace ZenreNex.Tests
          Type(form, "127.0.0.1:" + FreePort(), "puser", "pw", "pw");
          long log = LogLength();
          Assert.Empty(Answering("OK", () => Click(form, "mBtnApply")));
-         // proxycheck exits 401, which Linux hands on as 145 (README, Known limit).
-         Assert.Equal(R("VcUnknown"), Text(form, "mTextDescription"));
+         Assert.Equal(R("proxyConnectFailed"), Text(form, "mTextDescription"));
          Assert.DoesNotContain("-O proxyencrypt", LogSince(log));
          Assert.Equal("", Value("ProxyServer"));
          Assert.Equal("0", Value("UseProxy"));

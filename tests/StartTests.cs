@@ -61,8 +61,7 @@ namespace ZenreNex.Tests
          Install("ProductName=EvteTo Update Manager Download Service");
          SetValue("InstallPath", installDir);
          string text = Answering("OK", () => new MainForm()).Single();
-         // The helper exits 501; Linux hands on only its low 8 bits (see README).
-         Assert.Equal(R("InitFailed") + R("VcUnknown"), text);
+         Assert.Equal(R("InitFailed") + R("KeystoreKeyGenFailed"), text);
       }
 
       [Fact]

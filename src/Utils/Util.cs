@@ -323,6 +323,18 @@ namespace ZenreNex.Utils
                }
 
                Errorcode = (ErrorCode)process.ExitCode;
+               // Outside Windows a parent gets only the low 8 bits of a child's exit code, so a
+               // code equal to the low byte of a named code above 255 is taken as that code.
+               if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+               {
+                  foreach (ErrorCode code in Enum.GetValues(typeof(ErrorCode)))
+                  {
+                     if ((int)code > 255 && ((int)code & 0xFF) == process.ExitCode)
+                     {
+                        Errorcode = code;
+                     }
+                  }
+               }
                Log.Trace("vciInstallUtils returned :" + Convert.ToString(Errorcode));
                switch(Errorcode)
                {
