@@ -115,6 +115,9 @@ namespace ZenreNex.Tests
          Control panel;
          MainForm form = LoggedIn("LinkLabelSSL_LinkClicked", out panel);
          Assert.Equal(R("ImportSSL_Steps"), Text(panel, "mTextImportSteps"));
+         // Every step can be read: the last character's line lies within the box's height.
+         TextBox box = Find<TextBox>(panel, "mTextImportSteps");
+         Assert.True((box.GetLineFromCharIndex(box.TextLength - 1) + 1) * box.Font.Height <= box.ClientSize.Height);
          Button apply = Find<Button>(panel, "mBtnApply");
          CheckBox steps = Find<CheckBox>(panel, "mCheckSteps");
          Assert.False(apply.Enabled);
