@@ -91,7 +91,8 @@ namespace ZenreNex.Tests
       public static void Install(params string[] values)
       {
          Run("install.exe", "\"" + InstallDir + "\" " + string.Join(" ", values.Select(v => "\"" + v + "\"")));
-         // The keystore key, as the program's start makes it before any window opens.
+         // The keystore key, as the login or the Download Service start makes it before the
+         // settings window opens.
          string status = "";
          Util.InitializeSetup(ref status);
       }
