@@ -303,8 +303,12 @@ namespace ZenreNex
             if (productName.Contains("Download Service"))
             {
                 // Download Service installs skip the login form and open the settings form
-                // directly.
-                Application.Run(new MainForm());
+                // directly. A failed setup has already closed, and so disposed, the form.
+                MainForm mainForm = new MainForm();
+                if (!mainForm.IsDisposed)
+                {
+                    Application.Run(mainForm);
+                }
                 return;
             }
 

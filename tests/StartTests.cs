@@ -60,7 +60,7 @@ namespace ZenreNex.Tests
          File.WriteAllText(Path.Combine(installDir, "SSL"), "a file where the SSL folder should be");
          Install("ProductName=EvteTo Update Manager Download Service");
          SetValue("InstallPath", installDir);
-         string text = Answering("OK", () => new MainForm()).Single();
+         string text = Answering("OK", () => RunProgram(form => form.Close())).Single();
          Assert.Equal(R("InitFailed") + R("KeystoreKeyGenFailed"), text);
       }
 
