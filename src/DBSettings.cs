@@ -215,7 +215,7 @@ namespace ZenreNex
                   String err = "";
                   //LogPath is the current directory
                   String logDir1 = ".";
-                  processInfo.Arguments = "-O dbcreate -C " + "." + " -L " + logDir1;
+                  processInfo.Arguments = "-O dbcreate -C \"" + Util.RemoveTrailingSlash(installPath) + "\" -L " + logDir1;
                   ret = false;
                   err = ZenreNex.Utils.Util.LaunchInstallUtility(processInfo, ref ret);
                   // Raised whatever the result. On failure, the error status replaces it next.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using Xunit;
@@ -86,6 +87,10 @@ namespace ZenreNex.Tests
       public void ResettingTheDatabaseStopsAndStartsTheService()
       {
          Install();
+         // An install folder other than the working folder, with a keystore key of its own.
+         SetValue("InstallPath", Path.Combine(Path.GetTempPath(), "zenrenex-install"));
+         string status = "";
+         Util.InitializeSetup(ref status);
          MainForm form = new MainForm(new VCConnectionSpec());
          DBSettings panel = OpenPanel(form);
          SetValue("3", EncryptUtil.Protect(PASSWORD), @"\DB");
