@@ -50,6 +50,7 @@ namespace ZenreNex.Tests
          string stored = Value("3", @"\DB");
          Assert.NotEqual(PASSWORD, stored);
          Assert.NotEmpty(System.Convert.FromBase64String(stored));
+         Assert.Equal(PASSWORD, EncryptUtil.Unprotect(stored));
          AssertReloaded(panel);
          Assert.Equal(R("UtilityOperationSucceeded"), Text(form, "mTextDescription"));
 

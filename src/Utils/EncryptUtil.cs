@@ -53,7 +53,7 @@ namespace ZenreNex.Utils
                encryptedData,
                Encoding.ASCII.GetBytes(GetKey()),
                DataProtectionScope.CurrentUser);
-            data = Encoding.Unicode.GetString(unencryptedData);
+            data = Encoding.UTF8.GetString(unencryptedData);
          } catch (CryptographicException e) {
             Log.Trace(ZenreNex.Properties.Resources.DecryptError + e.Message);
             return null;
