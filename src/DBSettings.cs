@@ -269,11 +269,11 @@ namespace ZenreNex
       }
 
       /// <summary>
-      /// Enter in the confirm field runs the same handler as the Apply button.
+      /// Enter in the confirm field runs the same handler as the Apply button, while it is enabled.
       /// </summary>
       private void OnConfPassKeyDown(object sender, KeyEventArgs e)
       {
-         if (e.KeyCode == System.Windows.Forms.Keys.Return)
+         if (e.KeyCode == System.Windows.Forms.Keys.Return && mBtnApply.Enabled)
          {
             ApplyButton_Click(sender, e);
          }

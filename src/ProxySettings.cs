@@ -261,8 +261,8 @@ namespace ZenreNex
       /// <param name="e"></param>
       private void OnConfPassKeyDown( object sender, KeyEventArgs e )
       {
-         // Enter in the confirmation box runs the same path as the Apply button.
-         if ( e.KeyCode == Keys.Return ) {
+         // Enter in the confirmation box runs the same path as an enabled Apply button.
+         if ( e.KeyCode == Keys.Return && mBtnApply.Enabled ) {
             ApplyButton_Click( sender, e );
          }
       }

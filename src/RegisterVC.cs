@@ -263,7 +263,7 @@ namespace ZenreNex
         }
         private void mTextPassword_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter)
+            if (e.KeyCode == Keys.Enter && mBtnApply.Enabled)
             {
                 ApplyButton_Click(sender, e); 
             }

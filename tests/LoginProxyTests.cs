@@ -121,6 +121,11 @@ namespace ZenreNex.Tests
          Assert.DoesNotContain("-O proxyencrypt", LogSince(log));
          Assert.Equal("", Value("ProxyServer"));
          Assert.Equal("0", Value("UseProxy"));
+
+         // Enter in the confirm box does nothing while Apply is disabled.
+         Type(form, "127.0.0.1:" + mListeners.ProxyPort, "puser", "", "");
+         Assert.Empty(Answering("OK", () => Call(Panel(form), "OnConfPassKeyDown", null, new KeyEventArgs(Keys.Return))));
+         Assert.Equal("", Value("ProxyServer"));
       }
 
       [Fact]
