@@ -182,7 +182,7 @@ namespace ZenreNex
                // Reloading the fields on success also clears both passwords.
                PopulateControls();
                string productName = ZenreNex.Utils.Util.GetVUMInstallInfo("ProductName");
-               if (!productName.Contains("Download Service"))
+               if (productName == null || !productName.Contains("Download Service"))
                {
                   System.Windows.Forms.MessageBox.Show(Resources.RestartVUM, Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                }

@@ -131,7 +131,7 @@ namespace ZenreNex
          if( succeeded)
          {
             string productName = ZenreNex.Utils.Util.GetVUMInstallInfo("ProductName");
-            if (!productName.Contains("Download Service"))
+            if (productName == null || !productName.Contains("Download Service"))
             {
                System.Windows.Forms.MessageBox.Show(Resources.RestartVUM, Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

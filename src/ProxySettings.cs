@@ -159,7 +159,7 @@ namespace ZenreNex
          PopulateControls();
          string productName = Util.GetVUMInstallInfo( "ProductName" );
          // no need to notify UMDS service
-         if ( !productName.Contains( "Download Service" ) )
+         if ( productName == null || !productName.Contains( "Download Service" ) )
              MessageBox.Show( Resources.RestartVUM, Resources.MessageBoxTitle,
                                       MessageBoxButtons.OK, MessageBoxIcon.Information );
       }

@@ -130,7 +130,7 @@ namespace ZenreNex
             string productName = Util.GetVUMInstallInfo(VUMRegistry.REG_PRODUCT_NAME);
             // The restart prompt is skipped when the product name contains the Download Service
             // name.
-            if (!productName.Contains(VUMRegistry.UMDS_PRODUCT_NAME))
+            if (productName == null || !productName.Contains(VUMRegistry.UMDS_PRODUCT_NAME))
             {
                 MessageBox.Show(Resources.RestartVUM, Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

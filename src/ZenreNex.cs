@@ -300,7 +300,7 @@ namespace ZenreNex
             // If the product name contains Download Service, we are running
             // on a the Windows machine on which UMDS is installed
             // hence no need to show the Login Form.
-            if (productName.Contains("Download Service"))
+            if (productName != null && productName.Contains("Download Service"))
             {
                 // Download Service installs skip the login form and open the settings form
                 // directly. A failed setup has already closed, and so disposed, the form.
