@@ -85,6 +85,7 @@ namespace ZenreNex
             if (mUC != null)
             {
                 splitContainer1.Panel2.Controls.Remove(mUC);
+                mUC.Dispose();
                 mUC = null;
             }
         }

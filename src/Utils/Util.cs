@@ -253,9 +253,9 @@ namespace ZenreNex.Utils
 	{
 		 int tryCount = 3;
 
-     ServiceController serviceControllerVUMService = new
-         ServiceController("evteto-ufad-vci");
-
+     using (ServiceController serviceControllerVUMService = new
+         ServiceController("evteto-ufad-vci"))
+     {
      while(ServiceControllerStatus.Running == (serviceControllerVUMService.Status) && 
              tryCount > 0)
      {
@@ -279,6 +279,7 @@ namespace ZenreNex.Utils
      }
 
      return false;
+     }
 	}
 
 	/// <summary>
@@ -287,12 +288,13 @@ namespace ZenreNex.Utils
 	/// </summary>
 	public static void StartVUMService()
 	{
-		ServiceController serviceControllerVUMService = new
-         ServiceController("evteto-ufad-vci");
-
+		using (ServiceController serviceControllerVUMService = new
+         ServiceController("evteto-ufad-vci"))
+     {
      if(ServiceControllerStatus.Stopped == (serviceControllerVUMService.Status))
      {
           serviceControllerVUMService.Start();
+     }
      }
 	}
 

@@ -18,7 +18,7 @@ namespace System.ServiceProcess
       Paused = 7
    }
 
-   public class ServiceController
+   public class ServiceController : System.ComponentModel.Component
    {
       static readonly Dictionary<string, ServiceControllerStatus> Statuses = new Dictionary<string, ServiceControllerStatus>();
       readonly string mName;
