@@ -131,8 +131,8 @@ namespace ZenreNex
             }
 
             string instPath = ZenreNex.Utils.Util.GetVUMInstallInfo("InstallPath");
-            string mDataConfig = ZenreNex.Utils.Util.GetVUMDBInstallInfo("4");
-            if( String.IsNullOrEmpty( instPath) || String.IsNullOrEmpty( mDataConfig))
+            string dbType = ZenreNex.Utils.Util.GetVUMDBInstallInfo("4");
+            if( String.IsNullOrEmpty( instPath) || String.IsNullOrEmpty( dbType))
             {
                Log.Trace(Resources.missingInstallInfo);
                ResetControlsOnError(Resources.utilityOperationFailed + " " + Resources.missingInstallInfo);
@@ -151,9 +151,9 @@ namespace ZenreNex
             
             password = EncryptUtil.Protect(mTextPassword.Text);
             string cmdFmt = " -D \"{0}\" -U {1} -P {2} -C \"{3}\" -L \"{4}\" -T \"{5}\" -O {6} -g {7}";
-            processInfo.Arguments = String.Format(cmdFmt, mTextDataSource.Text, user, password, destPath, logDir, mDataConfig, DBCHECK_COMMAND, 1);
+            processInfo.Arguments = String.Format(cmdFmt, mTextDataSource.Text, user, password, destPath, logDir, dbType, DBCHECK_COMMAND, 1);
             // Masked copy for the trace, so the password never reaches the log.
-            string logCmd = string.Format(cmdFmt, mTextDataSource.Text, user, "****", destPath, logDir, mDataConfig, DBCHECK_COMMAND, 1);
+            string logCmd = string.Format(cmdFmt, mTextDataSource.Text, user, "****", destPath, logDir, dbType, DBCHECK_COMMAND, 1);
             Log.Trace(logCmd);
                   
             bool succeeded = false;
@@ -201,10 +201,10 @@ namespace ZenreNex
             processInfo.WindowStyle = ProcessWindowStyle.Hidden;
             Log.Trace("Resetting VUM Database");
             // Nothing is stopped or changed until the user answers Yes.
-            DialogResult result1 = MessageBox.Show(Resources.ResetDBConfirmMsg, "Reset Database", MessageBoxButtons.YesNo, MessageBoxIcon.Warning); 
+            DialogResult result = MessageBox.Show(Resources.ResetDBConfirmMsg, "Reset Database", MessageBoxButtons.YesNo, MessageBoxIcon.Warning); 
             
             
-            if ( result1== DialogResult.Yes)
+            if ( result== DialogResult.Yes)
             {
                 RaiseStatusChanged(Resources.ProcessingOn);
                 // The service is stopped before dbcreate and started again only after dbcreate
@@ -214,8 +214,8 @@ namespace ZenreNex
                   bool ret = false;
                   String err = "";
                   //LogPath is the current directory
-                  String logDir1 = ".";
-                  processInfo.Arguments = "-O dbcreate -C \"" + Util.RemoveTrailingSlash(installPath) + "\" -L " + logDir1;
+                  String logDir = ".";
+                  processInfo.Arguments = "-O dbcreate -C \"" + Util.RemoveTrailingSlash(installPath) + "\" -L " + logDir;
                   ret = false;
                   err = ZenreNex.Utils.Util.LaunchInstallUtility(processInfo, ref ret);
                   // Raised whatever the result. On failure, the error status replaces it next.
@@ -289,7 +289,7 @@ namespace ZenreNex
       /// Checking switches Apply to reset mode and locks the credential fields. Unchecking leaves
       /// Apply disabled until a field's text changes.
       /// </summary>
-      private void mCheckBoxResetDBChanged(object sender, EventArgs e)
+      private void CheckBoxResetDB_CheckedChanged(object sender, EventArgs e)
       {
          if (mCheckBoxResetDB.Checked == true)
          {
@@ -418,7 +418,7 @@ namespace ZenreNex
          resources.ApplyResources(this.mCheckBoxResetDB, "mCheckBoxResetDB");
          this.mCheckBoxResetDB.Name = "mCheckBoxResetDB";
          this.mCheckBoxResetDB.UseVisualStyleBackColor = true;
-         this.mCheckBoxResetDB.CheckedChanged += new System.EventHandler(this.mCheckBoxResetDBChanged);
+         this.mCheckBoxResetDB.CheckedChanged += new System.EventHandler(this.CheckBoxResetDB_CheckedChanged);
          // 
          // DBSettings
          // 

@@ -12,7 +12,7 @@ namespace ZenreNex
       #region Constants
       private const string INSTALL_VCCHECK_COMMAND = "vccred";
       private const string VCIINSTALLUTILS_EXE = "vciInstallUtils.exe";
-      private const string PROXY_CHECK_COMAND = "proxycheck";
+      private const string PROXY_CHECK_COMMAND = "proxycheck";
       private const string PROXY_ENCRYPT_COMMAND = "proxyencrypt";
       // registry setting for enabling proxy will be set to 1
       private const string REG_USE_PROXY_ENABLED = "1";
@@ -119,11 +119,11 @@ namespace ZenreNex
          string userArg = EscapeArgument( mTextUser.Text );
          if ( mCheckUseProxy.Checked ) {
             procInfo.Arguments = string.Format( formatArgs, proxyName, proxyPort, userArg, encryptPassword,
-                                  filePath, logPath, PROXY_CHECK_COMAND, REG_USE_PROXY_ENABLED );
+                                  filePath, logPath, PROXY_CHECK_COMMAND, REG_USE_PROXY_ENABLED );
             // Same arguments as the real call, but the password is masked and the raw user name is
             // shown, so the log never holds the secret.
             string fmtLogMsg = string.Format( formatArgs, proxyName, proxyPort, mTextUser.Text, "****",
-                                  filePath, logPath, PROXY_CHECK_COMAND, REG_USE_PROXY_ENABLED );
+                                  filePath, logPath, PROXY_CHECK_COMMAND, REG_USE_PROXY_ENABLED );
             Log.Trace( fmtLogMsg );
             statusMessage = Util.LaunchInstallUtility( procInfo, ref installSucceeded );
          }

@@ -182,11 +182,11 @@ namespace ZenreNex
             // reaches the log.
             string msg = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), "****", mExtensionPath, mConfigDir, mLogDir, mConfigDir, "1", EXTUPDATE_COMMAND); 
             Log.Trace(msg);
-            bool bExternal = false;
+            bool succeeded = false;
             // The caller treats the ref flag as success. The returned text becomes the status
             // shown.
-            mStatus = Util.LaunchInstallUtility(mStartInfo, ref bExternal);
-            return bExternal;
+            mStatus = Util.LaunchInstallUtility(mStartInfo, ref succeeded);
+            return succeeded;
         }
         private bool UpdateExtensionXML(ref string encryptedPassword)
         {
@@ -215,9 +215,9 @@ namespace ZenreNex
             string arg = " -v {0} -C \"{1}\" -L \"{2}\" -O {3} -g {4}";
             mStartInfo.Arguments = String.Format(arg, serverIP, mConfigDir, mLogDir, UPDATEEXTENSION_COMMAND, "1");
             Log.Trace(mStartInfo.Arguments);
-            bool bExternal = false;
-            mStatus = Util.LaunchInstallUtility(mStartInfo, ref bExternal);
-            return bExternal;
+            bool succeeded = false;
+            mStatus = Util.LaunchInstallUtility(mStartInfo, ref succeeded);
+            return succeeded;
         }
         private bool IsMatchingVCVersion(ref string encryptedPassword)
         {
@@ -225,9 +225,9 @@ namespace ZenreNex
             mStartInfo.Arguments = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), encryptedPassword, mExtensionPath, mConfigDir, mLogDir, VCVERSION_COMMAND, "1");
             string msg = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), "****", mExtensionPath, mConfigDir, mLogDir, VCVERSION_COMMAND, "1"); 
             Log.Trace(msg);
-            bool bExternal = false;
-            mStatus = Util.LaunchInstallUtility(mStartInfo, ref bExternal);
-            return bExternal;
+            bool succeeded = false;
+            mStatus = Util.LaunchInstallUtility(mStartInfo, ref succeeded);
+            return succeeded;
         }
         private void ResetControlsOnError(string error, string errorEx)
         {

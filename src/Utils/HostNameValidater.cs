@@ -114,7 +114,7 @@ namespace ZenreNex.Utils
       /*
        * Retrieving the host DNS name
        */
-      public string GetHostDnsNname()
+      public string GetHostDnsName()
       {
          string hostName = "";
          // First, try to resolve the local host/machine
@@ -165,7 +165,7 @@ namespace ZenreNex.Utils
                   ipFound = true;
                }
                else {
-                  hostIP = GetHostDnsNname();     // Use HostName if duplication is found
+                  hostIP = GetHostDnsName();     // Use HostName if duplication is found
                   break;
                }
             }
@@ -173,7 +173,7 @@ namespace ZenreNex.Utils
             if(ipFound == false || ipType == AddressFamily.Unspecified.ToString() || ipType == AddressFamily.Unknown.ToString()) {
                // the host machine is not connected to an IP address
                // Get the DNS name of the host
-               hostIP = GetHostDnsNname();
+               hostIP = GetHostDnsName();
             }
          }
          return hostIP;
