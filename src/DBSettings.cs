@@ -216,7 +216,6 @@ namespace ZenreNex
                   //LogPath is the current directory
                   String logDir = ".";
                   processInfo.Arguments = "-O dbcreate -C \"" + Util.RemoveTrailingSlash(installPath) + "\" -L " + logDir;
-                  ret = false;
                   err = ZenreNex.Utils.Util.LaunchInstallUtility(processInfo, ref ret);
                   // Raised whatever the result. On failure, the error status replaces it next.
                   RaiseStatusChanged(Resources.ResetDB);

@@ -97,7 +97,7 @@ namespace ZenreNex
          
          string username = QuoteArgument(mSpec.UserName);
          string host = QuoteArgument(mSpec.Server);
-         int port = (int)mSpec.Port;
+         int port = mSpec.Port;
          string destPath = Util.RemoveTrailingSlash(instPath);
          string encryptedPassword = EncryptUtil.Protect(mSpec.Password);
          string logDir = Log.GetLogDir();

@@ -153,10 +153,9 @@ namespace ZenreNex
                                              INSTALL_VCCHECK_COMMAND,
                                              "1");
          // log the command without password
-         string tmp = argument;
          // Same arguments as the real launch except the password, so the log shows what was run
          // without the secret.
-         string traceMsg = string.Format(tmp,
+         string traceMsg = string.Format(argument,
                                          spec.Server,
                                          spec.Port,
                                          quotedUser,

@@ -35,7 +35,7 @@ namespace ZenreNex
 
          string regUseProxy = Util.GetVUMInstallInfo("UseProxy");
          // Only "1" means on; any other value, including a missing one, means off.
-         mUseProxy = regUseProxy == REG_USE_PROXY_ENABLED ? true : false;
+         mUseProxy = regUseProxy == REG_USE_PROXY_ENABLED;
       }
       #endregion Constructor
 
@@ -223,7 +223,7 @@ namespace ZenreNex
          string proxyServer = Util.GetVUMInstallInfo( "ProxyServer" );
          string proxyPort = Util.GetVUMInstallInfo( "ProxyPort" );
          string regUseProxy = Util.GetVUMInstallInfo( "UseProxy" );
-         mUseProxy = regUseProxy == REG_USE_PROXY_ENABLED ? true : false;
+         mUseProxy = regUseProxy == REG_USE_PROXY_ENABLED;
 
          // bug 77572 , enclose the ipv6 address within [ ]
          proxyServer = HostNameValidater.EncloseIpAddress( proxyServer );

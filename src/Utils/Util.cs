@@ -230,7 +230,7 @@ namespace ZenreNex.Utils
 		   // The trailing backslash was stripped because a backslash right before the closing
 		   // quote would escape that quote under standard Windows argument parsing. Example
 		   // result: -C "C:\Program Files\X" -L "<short log dir>" -O generatekey -g 1
-		   psi.Arguments = " -C \"" + modifiedVUMInstallPath + "\" -L \"" + logDir + "\" -" + "O" + " " + INSTALL_GENKEY_COMMAND + " -g "+ UTILITY;
+		   psi.Arguments = " -C \"" + modifiedVUMInstallPath + "\" -L \"" + logDir + "\" -O " + INSTALL_GENKEY_COMMAND + " -g "+ UTILITY;
          Log.Trace(psi.Arguments);
 
          string logText = LaunchInstallUtility(psi, ref bRet);
