@@ -90,7 +90,7 @@ namespace ZenreNex
       /// </summary>
       private void PopulateControls()
       {
-         string dataSource = ZenreNex.Utils.Util.GetVUMDBInstallInfo("1");
+         string dataSource = ZenreNex.Utils.Util.GetVUMDBInstallInfo(VUMRegistry.REG_VUM_DB_DSN);
          if (!String.IsNullOrEmpty(dataSource))
          {
             mTextDataSource.Text = dataSource;
@@ -101,7 +101,7 @@ namespace ZenreNex
             RaiseStatusChanged(Resources.missingInstallInfo);
          }
 
-         string username = ZenreNex.Utils.Util.GetVUMDBInstallInfo("2");
+         string username = ZenreNex.Utils.Util.GetVUMDBInstallInfo(VUMRegistry.REG_VUM_DB_USER);
 
          if (!String.IsNullOrEmpty(username))
          {
@@ -131,7 +131,7 @@ namespace ZenreNex
             }
 
             string instPath = ZenreNex.Utils.Util.GetVUMInstallInfo("InstallPath");
-            string dbType = ZenreNex.Utils.Util.GetVUMDBInstallInfo("4");
+            string dbType = ZenreNex.Utils.Util.GetVUMDBInstallInfo(VUMRegistry.REG_VUM_DB_TYPE);
             if( String.IsNullOrEmpty( instPath) || String.IsNullOrEmpty( dbType))
             {
                Log.Trace(Resources.missingInstallInfo);
@@ -151,9 +151,9 @@ namespace ZenreNex
             
             password = EncryptUtil.Protect(mTextPassword.Text);
             string cmdFmt = " -D \"{0}\" -U {1} -P {2} -C \"{3}\" -L \"{4}\" -T \"{5}\" -O {6} -g {7}";
-            processInfo.Arguments = String.Format(cmdFmt, mTextDataSource.Text, user, password, destPath, logDir, dbType, DBCHECK_COMMAND, 1);
+            processInfo.Arguments = String.Format(cmdFmt, mTextDataSource.Text, user, password, destPath, logDir, dbType, DBCHECK_COMMAND, Util.UTILITY);
             // Masked copy for the trace, so the password never reaches the log.
-            string logCmd = string.Format(cmdFmt, mTextDataSource.Text, user, "****", destPath, logDir, dbType, DBCHECK_COMMAND, 1);
+            string logCmd = string.Format(cmdFmt, mTextDataSource.Text, user, "****", destPath, logDir, dbType, DBCHECK_COMMAND, Util.UTILITY);
             Log.Trace(logCmd);
                   
             bool succeeded = false;
@@ -164,8 +164,8 @@ namespace ZenreNex
             if (succeeded)
             {
                cmdFmt = " -D \"{0}\" -U {1} -P {2} -C \"{3}\" -L \"{4}\" -I \"{5}\" -O {6} -g {7}";
-               processInfo.Arguments = String.Format(cmdFmt, mTextDataSource.Text, user, password, destPath, logDir, destPath, DBENCRYPT_COMMAND, 1);
-               logCmd = string.Format(cmdFmt, mTextDataSource.Text, user, "****", destPath, logDir, destPath, DBENCRYPT_COMMAND, 1);
+               processInfo.Arguments = String.Format(cmdFmt, mTextDataSource.Text, user, password, destPath, logDir, destPath, DBENCRYPT_COMMAND, Util.UTILITY);
+               logCmd = string.Format(cmdFmt, mTextDataSource.Text, user, "****", destPath, logDir, destPath, DBENCRYPT_COMMAND, Util.UTILITY);
                Log.Trace(logCmd);
 
                succeeded = false;

@@ -104,10 +104,10 @@ namespace ZenreNex
 
          // install-keystore
          string cmdFmt = " -v {0} -p {1} -U {2} -P {3} -C \"{4}\" -L \"{5}\" -I \"{6}\" -O {7} -g {8}";
-         processInfo.Arguments = String.Format(cmdFmt, host, port, username, encryptedPassword, destPath, logDir, destPath, INSTALL_KEYSTORE_COMMAND, 1);
+         processInfo.Arguments = String.Format(cmdFmt, host, port, username, encryptedPassword, destPath, logDir, destPath, INSTALL_KEYSTORE_COMMAND, Util.UTILITY);
          // Same command with the password masked, so the trace never holds the value passed to the
          // helper.
-         string logCmd = string.Format(cmdFmt, host, port, username, "****", destPath, logDir, destPath, INSTALL_KEYSTORE_COMMAND, 1);
+         string logCmd = string.Format(cmdFmt, host, port, username, "****", destPath, logDir, destPath, INSTALL_KEYSTORE_COMMAND, Util.UTILITY);
          Log.Trace( logCmd );
 
          bool succeeded = false;
@@ -119,8 +119,8 @@ namespace ZenreNex
             string extXmlPath = destPath + EXTENSION_XML;
             // EXTENSION_XML begins with a backslash and is appended directly to destPath.
             cmdFmt = " -v {0} -p {1} -U {2} -P {3} -S \"{4}\" -C \"{5}\" -L \"{6}\" -I \"{7}\" -O {8} -g {9}";
-            processInfo.Arguments = String.Format(cmdFmt, host, port, username, encryptedPassword, extXmlPath, destPath, logDir, destPath, EXTUPDATE_COMMAND, 1);
-            logCmd = string.Format(cmdFmt, host, port, username, "****", extXmlPath, destPath, logDir, destPath, EXTUPDATE_COMMAND, 1);
+            processInfo.Arguments = String.Format(cmdFmt, host, port, username, encryptedPassword, extXmlPath, destPath, logDir, destPath, EXTUPDATE_COMMAND, Util.UTILITY);
+            logCmd = string.Format(cmdFmt, host, port, username, "****", extXmlPath, destPath, logDir, destPath, EXTUPDATE_COMMAND, Util.UTILITY);
             Log.Trace(logCmd);
 
             // Cleared before the second launch so the keystore step's result cannot stand in for

@@ -151,7 +151,7 @@ namespace ZenreNex
                                              installDir,
                                              logdir,
                                              INSTALL_VCCHECK_COMMAND,
-                                             "1");
+                                             Util.UTILITY);
          // log the command without password
          // Same arguments as the real launch except the password, so the log shows what was run
          // without the secret.
@@ -163,7 +163,7 @@ namespace ZenreNex
                                          installDir,
                                          logdir,
                                          INSTALL_VCCHECK_COMMAND,
-                                         "1");
+                                         Util.UTILITY);
          Log.Trace(traceMsg);
          // result is set by LaunchInstallUtility. On failure the returned text is shown to the
          // user.

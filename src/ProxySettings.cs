@@ -119,11 +119,11 @@ namespace ZenreNex
          string userArg = EscapeArgument( mTextUser.Text );
          if ( mCheckUseProxy.Checked ) {
             procInfo.Arguments = string.Format( formatArgs, proxyName, proxyPort, userArg, encryptPassword,
-                                  filePath, logPath, PROXY_CHECK_COMMAND, REG_USE_PROXY_ENABLED );
+                                  filePath, logPath, PROXY_CHECK_COMMAND, Util.UTILITY );
             // Same arguments as the real call, but the password is masked and the raw user name is
             // shown, so the log never holds the secret.
             string fmtLogMsg = string.Format( formatArgs, proxyName, proxyPort, mTextUser.Text, "****",
-                                  filePath, logPath, PROXY_CHECK_COMMAND, REG_USE_PROXY_ENABLED );
+                                  filePath, logPath, PROXY_CHECK_COMMAND, Util.UTILITY );
             Log.Trace( fmtLogMsg );
             statusMessage = Util.LaunchInstallUtility( procInfo, ref installSucceeded );
          }
@@ -134,9 +134,9 @@ namespace ZenreNex
             formatArgs = " -v {0} -p {1} -U \"{2}\" -P \"{3}\" -C \"{4}\" -L \"{5}\" -y {6} -O {7} -g {8}";
             string isProxyInUse = mCheckUseProxy.Checked ? REG_USE_PROXY_ENABLED : REG_USE_PROXY_DISABLED;
             procInfo.Arguments = string.Format( formatArgs, proxyName, proxyPort, userArg, encryptPassword,
-                                                filePath, logPath, isProxyInUse, PROXY_ENCRYPT_COMMAND, REG_USE_PROXY_ENABLED );
+                                                filePath, logPath, isProxyInUse, PROXY_ENCRYPT_COMMAND, Util.UTILITY );
             string fmtLogMsg = string.Format( formatArgs, proxyName, proxyPort, mTextUser.Text, "****",
-                                                filePath, logPath, isProxyInUse, PROXY_ENCRYPT_COMMAND, REG_USE_PROXY_ENABLED );
+                                                filePath, logPath, isProxyInUse, PROXY_ENCRYPT_COMMAND, Util.UTILITY );
             Log.Trace( fmtLogMsg );
             // Cleared so the outcome reflects only the encrypt run, not the earlier check.
             installSucceeded = false;     // reset

@@ -177,10 +177,10 @@ namespace ZenreNex
         private bool ReRegisterToVC(ref string encryptedPassword)
         {
             string arg = " -v {0} -p {1} -U {2} -P {3} -S \"{4}\" -C \"{5}\" -L \"{6}\" -I \"{7}\" -g {8} -O {9}";
-            mStartInfo.Arguments = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), encryptedPassword, mExtensionPath, mConfigDir, mLogDir, mConfigDir, "1", EXTUPDATE_COMMAND);
+            mStartInfo.Arguments = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), encryptedPassword, mExtensionPath, mConfigDir, mLogDir, mConfigDir, Util.UTILITY, EXTUPDATE_COMMAND);
             // This is the same command with the password masked, so the encrypted value never
             // reaches the log.
-            string msg = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), "****", mExtensionPath, mConfigDir, mLogDir, mConfigDir, "1", EXTUPDATE_COMMAND); 
+            string msg = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), "****", mExtensionPath, mConfigDir, mLogDir, mConfigDir, Util.UTILITY, EXTUPDATE_COMMAND); 
             Log.Trace(msg);
             bool succeeded = false;
             // The caller treats the ref flag as success. The returned text becomes the status
@@ -213,7 +213,7 @@ namespace ZenreNex
                 serverIP = "[" + serverIP + "]";
             }
             string arg = " -v {0} -C \"{1}\" -L \"{2}\" -O {3} -g {4}";
-            mStartInfo.Arguments = String.Format(arg, serverIP, mConfigDir, mLogDir, UPDATEEXTENSION_COMMAND, "1");
+            mStartInfo.Arguments = String.Format(arg, serverIP, mConfigDir, mLogDir, UPDATEEXTENSION_COMMAND, Util.UTILITY);
             Log.Trace(mStartInfo.Arguments);
             bool succeeded = false;
             mStatus = Util.LaunchInstallUtility(mStartInfo, ref succeeded);
@@ -222,8 +222,8 @@ namespace ZenreNex
         private bool IsMatchingVCVersion(ref string encryptedPassword)
         {
             string arg = " -v {0} -p {1} -U {2} -P {3} -S \"{4}\" -C \"{5}\" -L \"{6}\" -O {7} -g {8}";
-            mStartInfo.Arguments = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), encryptedPassword, mExtensionPath, mConfigDir, mLogDir, VCVERSION_COMMAND, "1");
-            string msg = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), "****", mExtensionPath, mConfigDir, mLogDir, VCVERSION_COMMAND, "1"); 
+            mStartInfo.Arguments = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), encryptedPassword, mExtensionPath, mConfigDir, mLogDir, VCVERSION_COMMAND, Util.UTILITY);
+            string msg = String.Format(arg, mVCServer, mVCPort, QuoteArgument(mTextUser.Text), "****", mExtensionPath, mConfigDir, mLogDir, VCVERSION_COMMAND, Util.UTILITY); 
             Log.Trace(msg);
             bool succeeded = false;
             mStatus = Util.LaunchInstallUtility(mStartInfo, ref succeeded);
