@@ -124,8 +124,8 @@ namespace ZenreNex
          string installDir = Util.RemoveTrailingSlash(installPath);
          string logdir = Log.GetLogDir();
          string error = Properties.Resources.InitFailed;
-         // error starts as the default message and may be replaced by InitializeSetup. Setup has
-         // to succeed before the tool is launched.
+         // error starts as the default message, and a failed InitializeSetup adds the helper's
+         // message to it. Setup has to succeed before the tool is launched.
          if (!Util.InitializeSetup(ref error)) {
             MessageBox.Show(error,
                ZenreNex.Properties.Resources.MessageBoxTitle,
